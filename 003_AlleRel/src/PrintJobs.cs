@@ -38,7 +38,7 @@ namespace AlleRel
         {
             // Anchored at both ends, so extra text before or after the name does not match. A null
             // name never matches.
-            return name == LegacyTestName || Regex.IsMatch(name ?? "", "\\AMivolix Service — цветовой тест \\[[0-9a-f]{32}\\]\\z");
+            return name == LegacyTestName || Regex.IsMatch(name ?? "", "\\AAlleRel — цветовой тест \\[[0-9a-f]{32}\\]\\z");
         }
 
         internal static IntPtr OpenQueue(string name)
