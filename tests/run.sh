@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Runs every test project under Mono, with the Windows host stand-in and a fresh printer state.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+export MONO_CONFIG="$PWD/stubs/winhost/mono.config" MONO_IOMAP=all
+export WINHOST_STATE="$(mktemp -d)"
+status=0
+for project in tests/*/*.csproj; do
+  dotnet test "$project" -nologo -v q || status=1
+done
+exit $status
