@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_CONFIG="$PWD/stubs/winhost/mono.config" MONO_IOMAP=all
-export WINHOST_STATE="$(mktemp -d)"
+export WINHOST_STATE="$(mktemp -d)" PATH="$PWD/stubs/bin:$PATH"
 status=0
 for project in tests/*/*.csproj; do
   dotnet test "$project" -nologo -v q || status=1

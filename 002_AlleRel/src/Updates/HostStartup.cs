@@ -104,7 +104,9 @@ namespace AlleRel.Updates {
             using (var process = Process.Start(info)) {
                 output = process.StandardOutput.ReadToEnd();
                 if (!process.WaitForExit(30000)) { try { process.Kill(); } catch (InvalidOperationException) { } throw new TimeoutException("sc.exe не ответил"); }
-                return process.ExitCode;
+                // The printed "FAILED <code>:" carries the Win32 error, also where an exit code is cut to 8 bits.
+                var failed = Regex.Match(output, @"FAILED (\d+):");
+                return failed.Success ? int.Parse(failed.Groups[1].Value) : process.ExitCode;
             }
         }
     }
