@@ -32,7 +32,7 @@ namespace AlleRel.Updates {
  /// The process start time is stored with the pid, so a reused pid does not count as this process.
  /// Any lookup failure counts as not running, and a pid below 1 never runs.
  /// </summary>
- public class ProcessStamp { public int Pid; public long StartedUtcTicks; public static ProcessStamp Current(){ using(var p=Process.GetCurrentProcess())return new ProcessStamp{Pid=p.Id,StartedUtcTicks=p.StartTime.ToUniversalTime().Ticks}; } public bool IsRunning(){ if(Pid<1)return false; try{ using(var p=Process.GetProcessById(Pid))return !p.HasExited&&p.StartTime.ToUniversalTime().Ticks==StartedUtcTicks;}catch(ArgumentException){return false;}catch(Win32Exception){return false;}catch(InvalidOperationException){return false;} } }
+ public class ProcessStamp { public int Pid; public long StartedUtcTicks; public static ProcessStamp Current(){ using(var p=Process.GetCurrentProcess())return new ProcessStamp{Pid=p.Id,StartedUtcTicks=p.StartTime.ToUniversalTime().Ticks}; } public bool IsRunning(){ if(Pid<1)return false; try{ using(var p=Process.GetProcessById(Pid))return !p.HasExited&&Math.Abs(p.StartTime.ToUniversalTime().Ticks-StartedUtcTicks)<TimeSpan.TicksPerSecond;}catch(ArgumentException){return false;}catch(Win32Exception){return false;}catch(InvalidOperationException){return false;} } }
  public sealed class BackendStamp:ProcessStamp { public string Pipe; public string Version; public int Port; public bool Lan; }
  public sealed class ApplyRestart { public bool ServiceWasRunning; public string Version; }
  public sealed class UpdateArtifact { public int Api=1; public string Version; public string Path; public string Sha256; public long Size; public string Notes; public string MinimumBackend; }

@@ -56,8 +56,9 @@ namespace AlleRel.Updates {
             try {
                 using (Process proc = Process.GetProcessById(Pid)) {
                     // Comparing start times keeps a reused pid from counting as the recorded
-                    // process.
-                    return !proc.HasExited && proc.StartTime.ToUniversalTime().Ticks == StartedUtcTicks;
+                    // process. Mono reads a start time with a few milliseconds of jitter, so
+                    // times within a second count as the same.
+                    return !proc.HasExited && Math.Abs(proc.StartTime.ToUniversalTime().Ticks - StartedUtcTicks) < TimeSpan.TicksPerSecond;
                 }
             } catch (ArgumentException) { return false; } catch (System.ComponentModel.Win32Exception) { return false; } catch (InvalidOperationException) { return false; }
         }

@@ -28,7 +28,7 @@ namespace AlleRel.Updates {
         /// The start time must match too, so a PID reused by another process does not count as this
         /// one. A process that is gone or can't be queried counts as not running.
         /// </summary>
-        public bool IsRunning(){ if(Pid<1) return false; try { using(var p=System.Diagnostics.Process.GetProcessById(Pid)) return !p.HasExited && p.StartTime.ToUniversalTime().Ticks==StartedUtcTicks; } catch(ArgumentException) { return false; } catch(System.ComponentModel.Win32Exception) { return false; } catch(InvalidOperationException) { return false; } }
+        public bool IsRunning(){ if(Pid<1) return false; try { using(var p=System.Diagnostics.Process.GetProcessById(Pid)) return !p.HasExited && Math.Abs(p.StartTime.ToUniversalTime().Ticks-StartedUtcTicks)<TimeSpan.TicksPerSecond; } catch(ArgumentException) { return false; } catch(System.ComponentModel.Win32Exception) { return false; } catch(InvalidOperationException) { return false; } }
     }
     public sealed class BackendStamp : ProcessStamp { public string Pipe; public string Version; public int Port; public bool Lan; }
     public sealed class ApplyRestart { public bool ServiceWasRunning; public string Version; }
