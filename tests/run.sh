@@ -4,6 +4,9 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_CONFIG="$PWD/stubs/winhost/mono.config" MONO_IOMAP=all
 export WINHOST_STATE="$(mktemp -d)" PATH="$PWD/stubs/bin:$PATH"
+export ALLEREL_REPO="$PWD"
+stubs/update-server/setup.sh start
+trap 'stubs/update-server/setup.sh stop' EXIT
 status=0
 for project in tests/*/*.csproj; do
   dotnet test "$project" -nologo -v q || status=1
