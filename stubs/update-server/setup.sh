@@ -35,7 +35,7 @@ case "${1:-}" in
     command -v zip >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq zip >/dev/null; }
     mkdir -p "$DATA/tls"
     if [ ! -e "$DATA/tls/ca.pem" ]; then
-      openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=AlleRel update stand-in CA" -keyout "$DATA/tls/ca.key" -out "$DATA/tls/ca.pem" 2>/dev/null
+      openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=AlleRel update stand-in CA $(date +%s%N)" -keyout "$DATA/tls/ca.key" -out "$DATA/tls/ca.pem" 2>/dev/null
       openssl req -newkey rsa:2048 -nodes -subj "/CN=updates.example" -keyout "$DATA/tls/server.key" -out "$DATA/tls/server.csr" 2>/dev/null
       printf 'subjectAltName=DNS:updates.example,DNS:release-feed.example\n' > "$DATA/tls/ext"
       openssl x509 -req -in "$DATA/tls/server.csr" -CA "$DATA/tls/ca.pem" -CAkey "$DATA/tls/ca.key" -CAcreateserial -days 30 -extfile "$DATA/tls/ext" -out "$DATA/tls/server.pem" 2>/dev/null
