@@ -50,8 +50,7 @@ namespace AlleRel {
                 var channel = new Channel { Socket = id, PacketSize = (open[4] << 8) | open[5], HostCredit = (open[10] << 8) | open[11] };
                 if (channel.PacketSize <= 6) throw new IOException("Недопустимый размер пакета канала " + service);
                 channels[service] = channel;
-                Transact(Credit, new byte[] { id, id, 0, GrantedCredit });
-                channel.PrinterCredit = GrantedCredit;
+                Grant(channel);
             }
         }
 
@@ -62,7 +61,7 @@ namespace AlleRel {
             Send(channel, command);
             var reply = new MemoryStream();
             while (true) {
-                if (channel.PrinterCredit == 0) { Transact(Credit, new byte[] { channel.Socket, channel.Socket, 0, GrantedCredit }); channel.PrinterCredit = GrantedCredit; }
+                if (channel.PrinterCredit == 0) Grant(channel);
                 var frame = Next(channel);
                 reply.Write(frame.Payload, 0, frame.Payload.Length);
                 if ((frame.Control & EndOfMessage) != 0) break;
@@ -121,6 +120,12 @@ namespace AlleRel {
                 if (reply.Length < 2 || reply[1] != 0) throw new IOException("Принтер отклонил команду IEEE 1284.4 0x" + command.ToString("X2") + (reply.Length < 2 ? "" : ", код 0x" + reply[1].ToString("X2")));
                 return reply;
             }
+        }
+
+        /// <summary>Gives the printer credit for its packets on a channel.</summary>
+        void Grant(Channel channel) {
+            Transact(Credit, new byte[] { channel.Socket, channel.Socket, 0, GrantedCredit });
+            channel.PrinterCredit = GrantedCredit;
         }
 
         D4Frame Next(Channel channel) {

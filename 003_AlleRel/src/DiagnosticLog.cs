@@ -32,18 +32,18 @@ namespace AlleRel {
         }
 
         /// <summary>The newest maxChars characters of the backend's own log files.</summary>
-        public string Read(int maxChars) { return Tail(Files("backend-*.jsonl"), maxChars); }
+        public string Read(int maxChars) { return Tail(Files(DirectoryPath, "backend-*.jsonl"), maxChars); }
 
         /// <summary>Every log of the folder, the launcher's and updater's audit lines included.</summary>
         public string DebugBundle() {
             var text = new StringBuilder();
             text.Append("AlleRel backend ").Append(Program.Version).Append(", ").Append(DateTimeOffset.Now.ToString("o")).Append(", ").Append(Environment.OSVersion).Append("\n");
-            text.Append(Tail(Files("*.jsonl"), 8 * 1024 * 1024));
+            text.Append(Tail(Files(DirectoryPath, "*.jsonl"), 8 * 1024 * 1024));
             return text.ToString();
         }
 
-        internal IEnumerable<string> Files(string pattern) {
-            return Directory.Exists(DirectoryPath) ? Directory.GetFiles(DirectoryPath, pattern).OrderBy(f => File.GetLastWriteTimeUtc(f)).ThenBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>();
+        internal static IEnumerable<string> Files(string directory, string pattern) {
+            return Directory.Exists(directory) ? Directory.GetFiles(directory, pattern).OrderBy(f => File.GetLastWriteTimeUtc(f)).ThenBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>();
         }
 
         internal static string ReadShared(string path) {
@@ -75,7 +75,7 @@ namespace AlleRel {
             int limit = request.Limit < 1 ? 100 : Math.Min(request.Limit, 500), offset = Math.Max(0, request.Offset);
             var json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             var entries = new List<Dictionary<string, object>>();
-            foreach (var file in new DiagnosticLog(directory).Files("*.jsonl"))
+            foreach (var file in DiagnosticLog.Files(directory, "*.jsonl"))
                 foreach (var line in DiagnosticLog.ReadShared(file).Split('\n')) {
                     if (line.Trim().Length == 0) continue;
                     Dictionary<string, object> entry;

@@ -51,7 +51,7 @@ namespace AlleRel {
 
         public static WasteResetProfile Find(string model) {
             var service = ServiceProfile.Find(model);
-            if (service == null || service.CounterAddresses.Length == 0 || model == "L8050") return null;
+            if (service == null || service.CounterAddresses.Length == 0) return null;
             // Placeholder key: no project file gives the models' write keys.
             byte[] key = Encoding.ASCII.GetBytes(model + "-KEY");
             return new WasteResetProfile { WriteKey = key, Writes = service.CounterAddresses.Select(a => new KeyValuePair<int, byte>(a, 0)).ToArray() };

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using AlleRel.Protocol;
 
 namespace AlleRel {
     /// <summary>A report row read either from offsets of the cd reply or from EEPROM register groups.</summary>
@@ -74,10 +73,7 @@ namespace AlleRel {
         public byte Read(int address) {
             byte value;
             if (memory.TryGetValue(address, out value)) return value;
-            token.ThrowIfCancellationRequested();
-            if (address < 0 || address >= profile.MemorySize) throw new ArgumentOutOfRangeException("address");
-            var reply = System.Text.Encoding.ASCII.GetString(exchange.Query(MivolixPackets.EepromByteRead(profile.FactoryA, profile.FactoryB, (ushort)address)));
-            return memory[address] = MivolixPackets.ParseEepromByteRead(reply, (ushort)address);
+            return memory[address] = ServiceEngine.ReadMemory(exchange, profile, new[] { address }, token)[address];
         }
 
         public void Export(PrinterReport report) {

@@ -533,7 +533,7 @@ namespace AlleRel {
         /// Reads one byte per query for each distinct address. Cancellation is checked before each
         /// byte. An address outside [0, MemorySize) throws, but bytes already read stay read.
         /// </summary>
-        private static Dictionary<int, byte> ReadMemory(IPrinterExchange exchange, ServiceProfile profile, IEnumerable<int> addresses, CancellationToken token) {
+        internal static Dictionary<int, byte> ReadMemory(IPrinterExchange exchange, ServiceProfile profile, IEnumerable<int> addresses, CancellationToken token) {
             var result = new Dictionary<int, byte>();
             foreach (int a in addresses.Distinct()) {
                 token.ThrowIfCancellationRequested();
