@@ -29,7 +29,7 @@ namespace AlleRel
    Port=port;stop=new CancellationTokenSource();listener=l;loop=Accept(l,stop.Token);log.Write(start,"server.start","success",new{port=port,urls=Addresses(),lan=lan});}}
  public void Stop(){System.Net.Sockets.TcpClient[] current;Stopwatch wait;lock(sync){if(listener==null)return;stop.Cancel();listener.Stop();listener=null;current=clients.ToArray();foreach(var client in current)client.Close();log.Write(new ActionContext(),"server.stop","success",new{port=Port});}
   wait=Stopwatch.StartNew();while(engine.ActiveOperations!=0&&wait.ElapsedMilliseconds<6500)Thread.Sleep(20);}
-  async Task Accept(System.Net.Sockets.TcpListener current,CancellationToken token){while(!token.IsCancellationRequested){System.Net.Sockets.TcpClient client;try{client=await current.AcceptTcpClientAsync().ConfigureAwait(false);}catch(ObjectDisposedException){return;}catch(System.Net.Sockets.SocketException){if(token.IsCancellationRequested)return;throw;}
+  async Task Accept(System.Net.Sockets.TcpListener current,CancellationToken token){while(!token.IsCancellationRequested){System.Net.Sockets.TcpClient client;try{client=await current.AcceptTcpClientAsync().ConfigureAwait(false);}catch(ObjectDisposedException){return;}catch(System.Net.Sockets.SocketException){if(token.IsCancellationRequested)return;continue;}
    bool accepted;lock(sync){accepted=clients.Count<8&&!token.IsCancellationRequested;if(accepted)clients.Add(client);}if(!accepted)client.Close();else Task.Run(()=>Handle(client,token));}}
  static Request Read(System.Net.Sockets.NetworkStream stream){stream.ReadTimeout=5000;stream.WriteTimeout=5000;var buffer=new List<byte>();while(buffer.Count<16384){
    int value=stream.ReadByte();if(value<0)throw new IOException("Оборванный HTTP-заголовок");buffer.Add((byte)value);int n=buffer.Count;if(n>=4&&buffer[n-4]==13&&buffer[n-3]==10&&buffer[n-2]==13&&buffer[n-1]==10)break;}if(buffer.Count>=16384)throw new ArgumentException("Слишком большой HTTP-заголовок");
@@ -42,7 +42,7 @@ namespace AlleRel
   var headBytes=Encoding.ASCII.GetBytes(head);stream.Write(headBytes,0,headBytes.Length);stream.Write(data,0,data.Length);}
  void Handle(System.Net.Sockets.TcpClient client,CancellationToken token){var action=new ActionContext{Source="web",Ip=((System.Net.IPEndPoint)client.Client.RemoteEndPoint).Address.ToString()};string endpoint="http.invalid";
   try{using(client)using(var stream=client.GetStream()){try{var request=Read(stream);endpoint="http."+request.Method+" "+request.Path;
-    string host=request.Headers["Host"];Uri hostUri;if(!Uri.TryCreate("http://"+host,UriKind.Absolute,out hostUri)||hostUri.Port!=Port||hostUri.UserInfo.Length!=0||hostUri.AbsolutePath!="/")throw new ArgumentException("Неверный Host");
+    string host=request.Headers["Host"];Uri hostUri;if(!Uri.TryCreate("http://"+host,UriKind.Absolute,out hostUri)||hostUri.Port!=Port||hostUri.UserInfo.Length!=0||hostUri.AbsolutePath!="/"||hostUri.HostNameType!=UriHostNameType.IPv4&&hostUri.HostNameType!=UriHostNameType.IPv6&&!hostUri.IsLoopback&&!hostUri.Host.Equals(Environment.MachineName,StringComparison.OrdinalIgnoreCase))throw new ArgumentException("Неверный Host");
     if(request.Method=="GET"&&request.Path=="/"){var html=WebAssets.Read(hostRoot);Reply(stream,200,"text/html",html,false);return;}
     object response;
     if(request.Method=="GET"&&request.Path=="/api/update-status")response=WebAssets.Status(hostRoot);

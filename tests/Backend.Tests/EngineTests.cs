@@ -102,9 +102,18 @@ namespace Backend.Tests {
                 int port = 20000 + new Random().Next(20000);
                 server.Start(port, false);
                 Assert.StartsWith("HTTP/1.1 400", Send(port, "GET /api/inventory HTTP/1.1\r\nHost: evil.example\r\n\r\n"));
+                Assert.StartsWith("HTTP/1.1 400", Send(port, "GET /api/inventory HTTP/1.1\r\nHost: evil.example:" + port + "\r\n\r\n"));
                 Assert.StartsWith("HTTP/1.1 400", Send(port, "POST /api/action HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\nContent-Type: text/plain\r\nContent-Length: 2\r\n\r\n{}"));
                 Assert.Contains("\"printers\"", Send(port, "GET /api/inventory HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\n\r\n"));
             }
+        }
+
+        [Fact]
+        public void InstallWebLeavesAMalformedInstalledStateAlone() {
+            string root = Snapshots.TempDirectory();
+            File.WriteAllText(Path.Combine(root, "installed.json"), "{\"Backend\":\"0.5.12-development\"}}");
+            Assert.Throws<ArgumentException>(() => AlleRel.Updates.UpdatePackages.InstallWeb(root, new AlleRel.Updates.UpdateArtifact { Version = "0.5.13" }, new System.Collections.Generic.Dictionary<string, byte[]> { { "Web.html", new byte[] { 1 } } }));
+            Assert.Equal("{\"Backend\":\"0.5.12-development\"}}", File.ReadAllText(Path.Combine(root, "installed.json")));
         }
 
         static string Send(int port, string request) {

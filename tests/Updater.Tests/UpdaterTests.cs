@@ -95,6 +95,9 @@ namespace Updater.Tests {
             Assert.Equal("0.5.13", LocalFiles.Installed(root).Web);
             Assert.Equal("0.5.12-development", LocalFiles.Installed(root).PreviousWeb);
             Assert.Throws<IOException>(() => UpdatePackages.InstallWeb(root, artifact, new Dictionary<string, byte[]> { { "Web.html", Encoding.UTF8.GetBytes("other") } }));
+            File.WriteAllText(Path.Combine(root, "installed.json"), "{\"Backend\":\"0.5.12-development\"}}");
+            Assert.Throws<ArgumentException>(() => UpdatePackages.InstallWeb(root, artifact, new Dictionary<string, byte[]> { { "Web.html", Encoding.UTF8.GetBytes("new") } }));
+            Assert.Equal("{\"Backend\":\"0.5.12-development\"}}", File.ReadAllText(Path.Combine(root, "installed.json")));
         }
 
         [Fact]

@@ -202,7 +202,7 @@ namespace AlleRel.Updates {
                 string name = "events-" + DateTime.Now.ToString("yyyy-MM-dd") + "-" + source + "-" + Process.GetCurrentProcess().Id + ".jsonl";
                 string line = Json.Serialize(new { time = DateTimeOffset.Now.ToString("o"), version = "0.5.12-development", operationId = Guid.NewGuid().ToString("N"), ip = "127.0.0.1", source, action, stage, details });
                 lock (typeof(LocalFiles)) File.AppendAllText(Path.Combine(logs, name), line + Environment.NewLine, new UTF8Encoding(false));
-            } catch (IOException) { }
+            } catch (Exception) { }
         }
     }
 
@@ -324,8 +324,10 @@ namespace AlleRel.Updates {
             // means Web.html appears complete or not at all.
             if (!File.Exists(dir)) { Directory.CreateDirectory(Path.GetDirectoryName(dir)); string temp = dir + "." + Guid.NewGuid().ToString("N") + ".new"; File.WriteAllBytes(temp, files["Web.html"]); File.Move(temp, dir); }
             else if (LocalFiles.HashFile(dir) != LocalFiles.Hash(files["Web.html"])) throw new IOException("Версия веб-интерфейса уже существует с другими данными");
-            InstalledState state = LocalFiles.Installed(root);
-            state.PreviousWeb = state.Web;
+            // installed.json is read strictly, so a missing or malformed file throws instead of a
+            // blank state being written back. Installing the active version again keeps PreviousWeb.
+            InstalledState state = LocalFiles.Json.Deserialize<InstalledState>(File.ReadAllText(LocalFiles.In(root, "installed.json")));
+            if (state.Web != artifact.Version) state.PreviousWeb = state.Web;
             state.Web = artifact.Version;
             // State is written only after the page is in place.
             LocalFiles.Write(LocalFiles.In(root, "installed.json"), state);

@@ -126,7 +126,7 @@ namespace AlleRel.Updates {
                 var line=Json.Serialize(new { time=DateTimeOffset.Now.ToString("o"), version="0.5.12-development", operationId=Guid.NewGuid().ToString("N"), ip="127.0.0.1", source=source, action=action, stage=stage, details=details });
                 // The lock only serializes appends inside this process.
                 lock(typeof(LocalFiles)) File.AppendAllText(Path.Combine(folder, file), line+Environment.NewLine, new UTF8Encoding(false));
-            } catch(IOException) { }
+            } catch(Exception) { }
         }
     }
 
@@ -215,8 +215,10 @@ namespace AlleRel.Updates {
             // appears partly written.
             if(!File.Exists(target)) { Directory.CreateDirectory(Path.GetDirectoryName(target)); string next=target+"."+Guid.NewGuid().ToString("N")+".new"; File.WriteAllBytes(next, files["Web.html"]); File.Move(next, target); }
             else if(LocalFiles.HashFile(target)!=LocalFiles.Hash(files["Web.html"])) throw new IOException("Версия веб-интерфейса уже существует с другими данными");
-            // PreviousWeb keeps the version that was active before, for rollback.
-            var state=LocalFiles.Installed(root); state.PreviousWeb=state.Web; state.Web=artifact.Version; LocalFiles.Write(LocalFiles.In(root, "installed.json"), state);
+            // installed.json is read strictly, so a missing or malformed file throws instead of a
+            // blank state being written back. PreviousWeb keeps the version that was active before,
+            // for rollback; installing the active version again leaves it as it is.
+            var state=LocalFiles.Json.Deserialize<InstalledState>(File.ReadAllText(LocalFiles.In(root, "installed.json"))); if(state.Web!=artifact.Version) state.PreviousWeb=state.Web; state.Web=artifact.Version; LocalFiles.Write(LocalFiles.In(root, "installed.json"), state);
         }
     }
 }
