@@ -49,6 +49,12 @@ namespace Launcher.Tests {
         }
 
         [Fact]
+        public void QuotedPathKeepsItsTrailingBackslash() {
+            using (var echo = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("printf", "%s " + LauncherProgram.Quote(@"C:\")) { UseShellExecute = false, RedirectStandardOutput = true }))
+                Assert.Equal(@"C:\", echo.StandardOutput.ReadToEnd());
+        }
+
+        [Fact]
         public void BackendProcessRefusesASecondServerAndStopsNothingQuietly() {
             var current = ProcessStamp.Current();
             using (var backend = new BackendProcess(root)) {

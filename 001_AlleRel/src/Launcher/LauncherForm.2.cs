@@ -67,8 +67,10 @@ namespace AlleRel.Launcher
         internal static uint ShowMessage(string root){ return RegisterWindowMessage(LocalFiles.MutexName(root)+"-show"); }
         /// <summary>
         /// A quote inside the path would break the quoted argument, so such paths are rejected.
+        /// Trailing backslashes are doubled, so that a path such as "C:\" does not escape the
+        /// closing quote.
         /// </summary>
-        internal static string Quote(string text){ if(text.Contains("\"")) throw new ArgumentException("Недопустимый путь"); return "\""+text+"\""; }
+        internal static string Quote(string text){ if(text.Contains("\"")) throw new ArgumentException("Недопустимый путь"); return "\""+text+new string('\\',text.Length-text.TrimEnd('\\').Length)+"\""; }
     }
     internal interface IStartupRegistration
     {

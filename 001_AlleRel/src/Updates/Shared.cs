@@ -87,10 +87,10 @@ namespace AlleRel.Updates {
   public static string MutexName(string root){ return "Local\\MivolixUpdates-"+Hash(Encoding.UTF8.GetBytes(Root(root).ToUpperInvariant())).Substring(0,24); }
   /// <summary>
   /// One file per day, source and process, so separate processes never write to the same file. The
-  /// lock only orders threads of this process, and I/O errors are dropped so logging never fails
-  /// the caller.
+  /// lock only orders threads of this process, and any error is dropped so logging never fails the
+  /// caller.
   /// </summary>
-  public static void Audit(string root,string source,string action,string stage,object details){ try{ var directory=In(root,"logs"); Directory.CreateDirectory(directory); var path=Path.Combine(directory,"events-"+DateTime.Now.ToString("yyyy-MM-dd")+"-"+source+"-"+Process.GetCurrentProcess().Id+".jsonl"); var line=Json.Serialize(new{time=DateTimeOffset.Now.ToString("o"),version="0.5.12-development",operationId=Guid.NewGuid().ToString("N"),ip="127.0.0.1",source,action,stage,details}); lock(typeof(LocalFiles))File.AppendAllText(path,line+Environment.NewLine,new UTF8Encoding(false)); }catch(IOException){} }
+  public static void Audit(string root,string source,string action,string stage,object details){ try{ var directory=In(root,"logs"); Directory.CreateDirectory(directory); var path=Path.Combine(directory,"events-"+DateTime.Now.ToString("yyyy-MM-dd")+"-"+source+"-"+Process.GetCurrentProcess().Id+".jsonl"); var line=Json.Serialize(new{time=DateTimeOffset.Now.ToString("o"),version="0.5.12-development",operationId=Guid.NewGuid().ToString("N"),ip="127.0.0.1",source,action,stage,details}); lock(typeof(LocalFiles))File.AppendAllText(path,line+Environment.NewLine,new UTF8Encoding(false)); }catch(Exception){} }
  }
 
  public static class UpdatePackages {
@@ -128,8 +128,10 @@ namespace AlleRel.Updates {
   public static Dictionary<string,byte[]> ReadZip(string path,UpdateArtifact artifact,bool backend){ if(new FileInfo(path).Length!=artifact.Size||LocalFiles.HashFile(path)!=artifact.Sha256)throw new CryptographicException("Повторная проверка пакета не пройдена"); var expected=backend?new[]{"AlleRel.exe","MivolixUpdater.exe","MivolixBackend.exe","Web.html"}:new[]{"Web.html"}; var result=new Dictionary<string,byte[]>(StringComparer.OrdinalIgnoreCase); long total=0; using(var archive=ZipFile.OpenRead(path))foreach(var entry in archive.Entries){ if(!expected.Contains(entry.FullName,StringComparer.Ordinal)||result.ContainsKey(entry.FullName)||entry.Length<1||(total+=entry.Length)>67108864)throw new FormatException("Неожиданный файл или размер в обновлении"); using(var source=entry.Open())using(var memory=new MemoryStream()){ source.CopyTo(memory); if(memory.Length!=entry.Length)throw new IOException("Пакет оборван"); result.Add(entry.FullName,memory.ToArray()); } } if(result.Count!=expected.Length)throw new FormatException("В обновлении отсутствуют файлы"); if(backend)foreach(var name in expected.Where(n=>n.EndsWith(".exe"))){ var bytes=result[name]; if(bytes.Length<128||bytes[0]!=0x4d||bytes[1]!=0x5a)throw new FormatException("Неверный EXE в пакете"); var offset=BitConverter.ToInt32(bytes,0x3c); if(offset<64||offset>bytes.Length-6||BitConverter.ToUInt32(bytes,offset)!=0x00004550||BitConverter.ToUInt16(bytes,offset+4)!=0x8664)throw new FormatException("Обновление должно быть x64"); } return result; }
   /// <summary>
   /// A version folder is never overwritten. An existing identical Web.html is reused, and different
-  /// content for the same version is refused. The old Web value is kept in PreviousWeb.
+  /// content for the same version is refused. installed.json is read strictly, so a missing or
+  /// malformed file throws instead of a blank state being written back. The old Web value is kept in
+  /// PreviousWeb, unless it is the version being installed.
   /// </summary>
-  public static void InstallWeb(string root,UpdateArtifact artifact,Dictionary<string,byte[]> files){ var path=LocalFiles.WebPath(root,artifact.Version); if(!File.Exists(path)){ Directory.CreateDirectory(Path.GetDirectoryName(path)); var temporary=path+"."+Guid.NewGuid().ToString("N")+".new"; File.WriteAllBytes(temporary,files["Web.html"]); File.Move(temporary,path); } else if(LocalFiles.HashFile(path)!=LocalFiles.Hash(files["Web.html"]))throw new IOException("Версия веб-интерфейса уже существует с другими данными"); var state=LocalFiles.Installed(root); state.PreviousWeb=state.Web; state.Web=artifact.Version; LocalFiles.Write(LocalFiles.In(root,"installed.json"),state); }
+  public static void InstallWeb(string root,UpdateArtifact artifact,Dictionary<string,byte[]> files){ var path=LocalFiles.WebPath(root,artifact.Version); if(!File.Exists(path)){ Directory.CreateDirectory(Path.GetDirectoryName(path)); var temporary=path+"."+Guid.NewGuid().ToString("N")+".new"; File.WriteAllBytes(temporary,files["Web.html"]); File.Move(temporary,path); } else if(LocalFiles.HashFile(path)!=LocalFiles.Hash(files["Web.html"]))throw new IOException("Версия веб-интерфейса уже существует с другими данными"); var state=LocalFiles.Json.Deserialize<InstalledState>(File.ReadAllText(LocalFiles.In(root,"installed.json"))); if(state.Web!=artifact.Version)state.PreviousWeb=state.Web; state.Web=artifact.Version; LocalFiles.Write(LocalFiles.In(root,"installed.json"),state); }
  }
 }
