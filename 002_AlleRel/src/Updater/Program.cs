@@ -20,11 +20,12 @@ namespace AlleRel.Updater
       var root = LocalFiles.Root(args[1]);
       try {
         // Runs a check, then waits up to 300 one-second ticks (about five minutes) before the next
-        // one. It exits within about a second of the owner process ending.
+        // one. It exits within about a second of the owner process ending. A round whose lease is
+        // held by a check, download or install is skipped.
         if (mode == "--watch" && args.Length == 3) {
           int owner = int.Parse(args[2]);
           do {
-            RunLocked(root, false);
+            try { RunLocked(root, false); } catch (IOException) { }
             for (int waited = 0; waited < 300; waited++) {
               if (!Alive(owner)) return 0;
               Thread.Sleep(1000);
