@@ -14,7 +14,7 @@ if [ ${#need[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 VERSION=0.5.12-development
-for project in 001_AlleRel/AlleRel.csproj 002_AlleRel/MivolixUpdater.csproj 003_AlleRel/MivolixBackend.csproj; do
+for project in AlleRel/AlleRel.csproj MivolixUpdater/MivolixUpdater.csproj MivolixBackend/MivolixBackend.csproj; do
   dotnet build "$project" -c Release -nologo -v q -o "build/$(basename "$project" .csproj)"
 done
 make -s -C stubs/winhost

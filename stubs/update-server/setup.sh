@@ -12,7 +12,7 @@ publish() {
   local version="$1" sequence="${2:-$(date +%s)}" work; work="$(mktemp -d)"
   mkdir -p "$DATA/updates/stable" "$DATA/updates/artifacts"
   cp "$REPO/build/AlleRel/AlleRel.exe" "$REPO/build/MivolixUpdater/MivolixUpdater.exe" "$REPO/build/MivolixBackend/MivolixBackend.exe" "$work/"
-  sed "s/<title>/<meta name=\"release\" content=\"$version\"><title>/" "$REPO/003_AlleRel/Web.html" > "$work/Web.html"
+  sed "s/<title>/<meta name=\"release\" content=\"$version\"><title>/" "$REPO/MivolixBackend/Web.html" > "$work/Web.html"
   (cd "$work" && rm -f backend.zip web.zip && zip -q -X backend.zip AlleRel.exe MivolixUpdater.exe MivolixBackend.exe Web.html && zip -q -X web.zip Web.html)
   cp "$work/backend.zip" "$DATA/updates/artifacts/backend-$version.zip"; cp "$work/web.zip" "$DATA/updates/artifacts/web-$version.zip"
   python3 - "$DATA" "$version" "$sequence" > "$work/payload.json" <<'PY'
