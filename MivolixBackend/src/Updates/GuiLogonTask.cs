@@ -13,18 +13,6 @@ using System.Web;
 using System.Web.Script.Serialization;
 
 namespace AlleRel.Updates {
-public static class BackendControl {
- public static BackendReply Send(string pipe, string command, int timeout){
-  using(var client=new System.IO.Pipes.NamedPipeClientStream(".",pipe,System.IO.Pipes.PipeDirection.InOut,System.IO.Pipes.PipeOptions.Asynchronous)){
-   client.Connect(timeout);var payload=Encoding.UTF8.GetBytes(command+"\n");client.Write(payload,0,payload.Length);client.Flush();
-   // Only one read is taken, so the reply must arrive in it and fit in 8192 bytes. The timeout
-   // applies to connect and to the read separately, so the total wait can reach twice its value.
-   var buffer=new byte[8192];var read=client.ReadAsync(buffer,0,buffer.Length);if(!read.Wait(timeout))throw new System.TimeoutException("Сервер не ответил на локальную команду");
-   return LocalFiles.Json.Deserialize<BackendReply>(Encoding.UTF8.GetString(buffer,0,read.Result));
-  }
- }
-}
-
 public static class GuiLogonTask {
  const string Schema="http://schemas.microsoft.com/windows/2004/02/mit/task";
  public static string CurrentSid(){using(var current=WindowsIdentity.GetCurrent())return current.User.Value;}
@@ -132,20 +120,5 @@ public static class GuiLogonTask {
   finally{Release(task); Release(folder); Release(service);}
  }
  static void Release(object value){ if(value!=null&&System.Runtime.InteropServices.Marshal.IsComObject(value)) System.Runtime.InteropServices.Marshal.ReleaseComObject(value); }
-}
-
-public static class FileLease {
- public static FileStream Acquire(string root,string name,int timeout){
-  string path=LocalFiles.In(root,".updates/"+name+".lock");Directory.CreateDirectory(Path.GetDirectoryName(path));var elapsed=System.Diagnostics.Stopwatch.StartNew();
-  // FileShare.None makes the lock exclusive until the returned stream is disposed. Attempts repeat
-  // every 100 ms, so a timeout of 1000 allows about ten tries. A timeout of 0 allows a single try.
-  while(true){try{return new FileStream(path,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException){if(elapsed.ElapsedMilliseconds>=timeout)throw new IOException("Другой процесс AlleRel занят ("+name+"). Повторите позже.");Thread.Sleep(100);}}
- }
-}
-
-public sealed class StartupState {
- public bool Installed;
- public bool Automatic;
- public bool Active;
 }
 }
