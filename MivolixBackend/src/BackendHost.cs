@@ -24,12 +24,12 @@ namespace AlleRel {
                 // PID plus start time lets ProcessStamp.IsRunning reject a reused PID. The stamp
                 // is written only after the server has started.
                 var stamp=ProcessStamp.Current(); var stampPath=LocalFiles.In(root, ".updates/backend-process.json");
-                LocalFiles.Write(stampPath, new BackendStamp { Pid=stamp.Pid, StartedUtcTicks=stamp.StartedUtcTicks, Pipe=pipe, Port=port, Lan=lan, Version="0.5.12-development" });
+                LocalFiles.Write(stampPath, new BackendStamp { Pid=stamp.Pid, StartedUtcTicks=stamp.StartedUtcTicks, Pipe=pipe, Port=port, Lan=lan, Version=Program.Version });
                 Task.Run(() => Control(pipe, port, server, engine, stop, log));
                 // Checks the parent once a second. An ArgumentException means no process has that
                 // id any more.
                 Task.Run(() => { while(!stop.Token.WaitHandle.WaitOne(1000)) { try { using(Process watched=Process.GetProcessById(parent)) { if(watched.HasExited) break; } } catch(ArgumentException) { break; } } stop.Cancel(); });
-                log.Write(new ActionContext { Source="backend" }, "backend.start", "success", new { version="0.5.12-development", port=port });
+                log.Write(new ActionContext { Source="backend" }, "backend.start", "success", new { version=Program.Version, port=port });
                 stop.Token.WaitHandle.WaitOne(); server.Stop();
                 // The stamp is removed only after the server has stopped.
                 if(File.Exists(stampPath)) File.Delete(stampPath);
@@ -51,7 +51,7 @@ namespace AlleRel {
                         string command=Encoding.UTF8.GetString(buffer,0,read.Result).Trim();
                         // Fields are read before the command runs, so they show the state before
                         // it.
-                        var reply=new BackendReply { Ok=true, Running=server.Running, Port=port, Version="0.5.12-development", ActiveOperations=engine.ActiveOperations };
+                        var reply=new BackendReply { Ok=true, Running=server.Running, Port=port, Version=Program.Version, ActiveOperations=engine.ActiveOperations };
                         if(command=="prepare-update") { string why; reply.Prepared=engine.PrepareUpdate(out why); reply.Ok=reply.Prepared; reply.Error=why; }
                         else if(command=="resume") engine.ResumeOperations();
                         else if(command!="status" && command!="stop") { reply.Ok=false; reply.Error="Неизвестная локальная команда"; }

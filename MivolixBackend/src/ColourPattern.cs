@@ -94,7 +94,7 @@ namespace AlleRel
         public static byte[] Build(string model, string printer, string port, DateTimeOffset captured, string operation)
         {
             if (!Supported(model)) throw new InvalidOperationException("Прямой цветовой шаблон не восстановлен для " + model);
-            DiagnosticRaster enciphered = DiagnosticRaster.Page(printer, port, "0.5.12-development", captured, operation);
+            DiagnosticRaster raster = DiagnosticRaster.Page(printer, port, Program.Version, captured, operation);
             byte[] frame;
             using (MemoryStream output = new MemoryStream())
             {
@@ -118,10 +118,10 @@ namespace AlleRel
                     int top = band.Top, ink = band.Ink;
                     // left and right start crossed, so a band with no set pixel for this ink ends
                     // with right < left and is skipped.
-                    int active = Math.Min(ActiveRows, 1652 - top), left = 600, right = -1;
+                    int active = Math.Min(ActiveRows, DiagnosticRaster.Rows - top), left = DiagnosticRaster.RowBytes, right = -1;
                     for (int y = 0; y < active; y++)
-                        for (int x = 0; x < 600; x++)
-                            if (enciphered.Planes[ink][(top + y) * 600 + x] != 0) {
+                        for (int x = 0; x < DiagnosticRaster.RowBytes; x++)
+                            if (raster.Planes[ink][(top + y) * DiagnosticRaster.RowBytes + x] != 0) {
                                 left = Math.Min(left, x); right = Math.Max(right, x);
                             }
                     if (right < left) continue;
@@ -141,7 +141,7 @@ namespace AlleRel
                     byte[] row = new byte[width];
                     for (int y = 0; y < active; y++)
                     {
-                        Buffer.BlockCopy(enciphered.Planes[ink], (top + y) * 600 + left, row, 0, width);
+                        Buffer.BlockCopy(raster.Planes[ink], (top + y) * DiagnosticRaster.RowBytes + left, row, 0, width);
                         Scanline(output, row);
                     }
                     Array.Clear(row, 0, width);

@@ -236,7 +236,7 @@ namespace AlleRel {
         public object Inventory(ActionContext context) {
             var snapshot = inventory();
             var response = new {
-                version = "0.5.12-development", capturedAt = snapshot.CapturedAt,
+                version = Program.Version, capturedAt = snapshot.CapturedAt,
                 printers = Views(snapshot),
                 queues = snapshot.Queues.Select(q => new { q.Name, q.Driver, q.Port, q.QueueStatus, q.Jobs }),
                 errors = new[] { snapshot.QueueError, snapshot.UsbError }.Where(s => s != null).ToArray()
@@ -452,7 +452,7 @@ namespace AlleRel {
                                             context.Port, DateTimeOffset.Now, context.Id);
                                         Log.Write(context, "colour", "pattern", new {
                                             transport = "usb-d4",
-                                            pattern = "l130-cmyk-v4",
+                                            pattern = ColourPattern.PatternName,
                                             bytes = pattern.Length,
                                             sha256 = Hash(pattern),
                                             account = System.Security.Principal.WindowsIdentity.GetCurrent().Name,
@@ -462,7 +462,7 @@ namespace AlleRel {
                                             status, cancellation, observe, pattern, null, 0);
                                         result = new DirectColourResult { model = model,
                                             accepted = true, transport = "usb-d4",
-                                            pattern = "l130-cmyk-v4", bytes = pattern.Length,
+                                            pattern = ColourPattern.PatternName, bytes = pattern.Length,
                                             sha256 = Hash(pattern), Progress = progress };
                                     } else if (request.Action == "paper-pass" || request.Action == "paper-feed") {
                                         var command = request.Action == "paper-pass" ?

@@ -10,7 +10,7 @@ namespace AlleRel {
         /// With no root, or with a missing or invalid installed version, the built-in version
         /// string is used.
         /// </summary>
-        internal static string Version(string root) { if(root==null) return "0.5.12-development"; string version=LocalFiles.Installed(root).Web; try { LocalFiles.RequireVersion(version); return version; } catch { return "0.5.12-development"; } }
+        internal static string Version(string root) { if(root==null) return Program.Version; string version=LocalFiles.Installed(root).Web; try { LocalFiles.RequireVersion(version); return version; } catch { return Program.Version; } }
         internal static string Read(string root) {
             string version=Version(root); string text=null;
             // Files larger than 2 MiB are ignored, and the embedded copy is served instead.
@@ -25,7 +25,7 @@ namespace AlleRel {
             var update=root==null ? new UpdateStatus() : LocalFiles.Read<UpdateStatus>(LocalFiles.In(root, ".updates/status.json"));
             var settings=root==null ? new HostSettings() : LocalFiles.Read<HostSettings>(LocalFiles.In(root, "host-settings.json"));
             // The backend version is always the one built into this process.
-            return new { hostName=settings.DisplayName(), machineName=Environment.MachineName, backend="0.5.12-development", web=Version(root), backendAvailable=update.BackendAvailable, latestBackend=update.BackendVersion, notes=update.BackendNotes, checkedAt=update.CheckedAt, error=update.Error };
+            return new { hostName=settings.DisplayName(), machineName=Environment.MachineName, backend=Program.Version, web=Version(root), backendAvailable=update.BackendAvailable, latestBackend=update.BackendVersion, notes=update.BackendNotes, checkedAt=update.CheckedAt, error=update.Error };
         }
     }
 }

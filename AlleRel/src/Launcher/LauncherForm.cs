@@ -100,7 +100,7 @@ namespace AlleRel.Launcher
             // out-of-range values would make NumericUpDown throw.
             if (settings.Port >= 1024 && settings.Port <= 65535) port.Value = settings.Port;
             lan.Checked = settings.Lan;
-            Text = "AlleRel • запуск и обновления • 0.5.12-development";
+            Text = "AlleRel • запуск и обновления • " + ReleaseInfo.Version;
             Font = new Font("Segoe UI", 10); AutoScaleMode = AutoScaleMode.Dpi; ClientSize = new Size(840, 760);
             MinimumSize = new Size(800, 720); StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.FromArgb(245, 248, 252);
@@ -230,7 +230,7 @@ namespace AlleRel.Launcher
                 Audit("application.close", null);
                 backend.Dispose(); closeReady = true; Close();
             };
-            Audit("application.start", new { launcher = "0.5.12-development" });
+            Audit("application.start", new { launcher = ReleaseInfo.Version });
             RefreshState();
         }
 

@@ -123,7 +123,7 @@ namespace AlleRel.Updates {
             // One file per local day, source and process, so processes never append to the same
             // file.
             try { var folder=In(root, "logs"); Directory.CreateDirectory(folder); var file="events-"+DateTime.Now.ToString("yyyy-MM-dd")+"-"+source+"-"+System.Diagnostics.Process.GetCurrentProcess().Id+".jsonl";
-                var line=Json.Serialize(new { time=DateTimeOffset.Now.ToString("o"), version="0.5.12-development", operationId=Guid.NewGuid().ToString("N"), ip="127.0.0.1", source=source, action=action, stage=stage, details=details });
+                var line=Json.Serialize(new { time=DateTimeOffset.Now.ToString("o"), version=ReleaseInfo.Version, operationId=Guid.NewGuid().ToString("N"), ip="127.0.0.1", source=source, action=action, stage=stage, details=details });
                 // The lock only serializes appends inside this process.
                 lock(typeof(LocalFiles)) File.AppendAllText(Path.Combine(folder, file), line+Environment.NewLine, new UTF8Encoding(false));
             } catch(Exception) { }
@@ -163,7 +163,7 @@ namespace AlleRel.Updates {
             if(url.Scheme != "https") throw new IOException("Сервер обновлений должен использовать HTTPS");
             // This sets TLS 1.2 for every request in the process, not just this one.
             System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
-            var request=(System.Net.HttpWebRequest)System.Net.WebRequest.Create(url); request.Timeout=timeout; request.ReadWriteTimeout=timeout; request.UserAgent="AlleRelUpdater/0.5.12-development"; request.MaximumAutomaticRedirections=3;
+            var request=(System.Net.HttpWebRequest)System.Net.WebRequest.Create(url); request.Timeout=timeout; request.ReadWriteTimeout=timeout; request.UserAgent="AlleRelUpdater/"+ReleaseInfo.Version; request.MaximumAutomaticRedirections=3;
             using(var response=(System.Net.HttpWebResponse)request.GetResponse()) {
                 // Redirects may change the path but not the scheme or host. ContentLength is -1
                 // when absent, so the loop below enforces the real limit.

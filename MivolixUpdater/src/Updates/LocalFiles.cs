@@ -200,7 +200,7 @@ namespace AlleRel.Updates {
                 // The file name includes the source and pid, so separate processes never append to
                 // the same file. The lock covers only threads within this process.
                 string name = "events-" + DateTime.Now.ToString("yyyy-MM-dd") + "-" + source + "-" + Process.GetCurrentProcess().Id + ".jsonl";
-                string line = Json.Serialize(new { time = DateTimeOffset.Now.ToString("o"), version = "0.5.12-development", operationId = Guid.NewGuid().ToString("N"), ip = "127.0.0.1", source, action, stage, details });
+                string line = Json.Serialize(new { time = DateTimeOffset.Now.ToString("o"), version = ReleaseInfo.Version, operationId = Guid.NewGuid().ToString("N"), ip = "127.0.0.1", source, action, stage, details });
                 lock (typeof(LocalFiles)) File.AppendAllText(Path.Combine(logs, name), line + Environment.NewLine, new UTF8Encoding(false));
             } catch (Exception) { }
         }
@@ -252,7 +252,7 @@ namespace AlleRel.Updates {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
             request.Timeout = timeout; request.ReadWriteTimeout = timeout;
-            request.UserAgent = "AlleRelUpdater/0.5.12-development"; request.MaximumAutomaticRedirections = 3;
+            request.UserAgent = "AlleRelUpdater/" + ReleaseInfo.Version; request.MaximumAutomaticRedirections = 3;
             using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse()) {
                 // ContentLength is -1 when the server sends none, so the read loop enforces the
                 // limit as well. A redirect may not change scheme, host or port.
@@ -270,7 +270,7 @@ namespace AlleRel.Updates {
             string cached = LocalFiles.In(root, ".updates/cache/" + artifact.Sha256 + ".zip");
             // Cache files are named by hash and reused only when both size and hash still match.
             if (File.Exists(cached) && new FileInfo(cached).Length == artifact.Size && LocalFiles.HashFile(cached) == artifact.Sha256) return cached;
-            Uri url = new Uri(new Uri("https://updates.example/updates/stable/manifest.json"), artifact.Path);
+            Uri url = new Uri(new Uri(ReleaseInfo.Feed), artifact.Path);
             // Validate caps Size at 32 MiB, so the checked cast cannot overflow for a validated
             // artifact.
             byte[] data = Fetch(url, checked((int)artifact.Size), 45000);
