@@ -49,7 +49,7 @@ namespace AlleRel
      else if(request.Method=="GET"&&request.Path=="/api/inventory")response=engine.Inventory(action);
      else if(request.Method=="POST"&&request.Path=="/api/operation"){RequireJson(request);var serializer=new System.Web.Script.Serialization.JavaScriptSerializer();var act=serializer.Deserialize<ActionRequest>(request.Body);response=engine.Operation(act);}
      else if(request.Method=="GET"&&request.Path=="/api/log")response=new{text=log.Read(256*1024)};
-     else if(request.Method=="POST"&&request.Path=="/api/journal"){RequireJson(request);var JS=new System.Web.Script.Serialization.JavaScriptSerializer();var jb=JS.Deserialize<JournalRequest>(request.Body);response=Journal.Read(log.DirectoryPath,jb);}
+     else if(request.Method=="POST"&&request.Path=="/api/journal"){RequireJson(request);var serializer=new System.Web.Script.Serialization.JavaScriptSerializer();var journal=serializer.Deserialize<JournalRequest>(request.Body);response=Journal.Read(log.DirectoryPath,journal);}
      else if(request.Method=="GET"&&request.Path=="/api/debug"){log.Write(action,"debug.download","success",null);Reply(stream,200,"text/plain",log.DebugBundle(),true);return;}
      else if(request.Method=="POST"&&request.Path=="/api/action")
      {
@@ -58,8 +58,8 @@ namespace AlleRel
       var act=serializer.Deserialize<ActionRequest>(request.Body);
       response=engine.Execute(act,action,token);
      }else if(request.Method=="POST"&&request.Path=="/api/event"){RequireJson(request);
-     var JS=new System.Web.Script.Serialization.JavaScriptSerializer();
-     var ev=JS.Deserialize<Dictionary<string,string>>(request.Body);if(ev==null||!ev.ContainsKey("action")||new[]{"select","tab","filter","debug.copy","report.copy","result.download","confirm.cancel"}.Contains(ev["action"])==false)throw new ArgumentException("Неизвестное событие интерфейса");
+     var serializer=new System.Web.Script.Serialization.JavaScriptSerializer();
+     var ev=serializer.Deserialize<Dictionary<string,string>>(request.Body);if(ev==null||!ev.ContainsKey("action")||new[]{"select","tab","filter","debug.copy","report.copy","result.download","confirm.cancel"}.Contains(ev["action"])==false)throw new ArgumentException("Неизвестное событие интерфейса");
      if(ev["action"]!="select"&&ev["action"]!="tab"&&ev["action"]!="filter"){action.Category="interface";string device;if(ev.TryGetValue("device",out device)&&System.Text.RegularExpressions.Regex.IsMatch(device??"",@"\A[0-9A-Fa-f]{32}\z")){action.Device=device;string name;if(ev.TryGetValue("printerName",out name))action.PrinterName=(name??"").Substring(0,Math.Min(256,(name??"").Length));}
      string value;ev.TryGetValue("value",out value);value=value??"";log.Write(action,"ui."+ev["action"],"success",new{value=value.Substring(0,Math.Min(256,value.Length))});}
      response=new{ok=true};

@@ -37,7 +37,7 @@ namespace AlleRel.Launcher {
   /// The service process recorded in service-process.json gets 10 s to exit after startup is
   /// stopped, so it cannot restart the server mid-stop.
   /// </summary>
-  internal void Stop(){ var service=LocalFiles.Read<ProcessStamp>(LocalFiles.In(root,".updates/service-process.json")); if(HostStartup.Read(root).Active)HostStartup.Stop(root); var service_wait=Stopwatch.StartNew(); while(service.IsRunning()&&service_wait.ElapsedMilliseconds<10000)Thread.Sleep(100); if(service.IsRunning())throw new TimeoutException("Процесс службы ещё завершается. Обновление не начато."); StopDirect(); }
+  internal void Stop(){ var service=LocalFiles.Read<ProcessStamp>(LocalFiles.In(root,".updates/service-process.json")); if(HostStartup.Read(root).Active)HostStartup.Stop(root); var serviceWait=Stopwatch.StartNew(); while(service.IsRunning()&&serviceWait.ElapsedMilliseconds<10000)Thread.Sleep(100); if(service.IsRunning())throw new TimeoutException("Процесс службы ещё завершается. Обновление не начато."); StopDirect(); }
   /// <summary>
   /// The stamp read before "stop" is polled, and its start time guards against pid reuse. A child
   /// with no live stamp yet is still starting, so stopping now throws.

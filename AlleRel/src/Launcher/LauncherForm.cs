@@ -68,7 +68,7 @@ namespace AlleRel.Launcher
             hideFirstShow = startInTray;
             this.root = root;
             backend = new BackendProcess(root);
-            settings = AlleRel.Updates.LocalFiles.Read<HostSettings>(AlleRel.Updates.LocalFiles.In(root, "host-settings.json"));
+            settings = LocalFiles.Read<HostSettings>(LocalFiles.In(root, "host-settings.json"));
             startupRegistration = registration;
             // Failures in the startup setup go through this callback. It is called only after busy
             // is cleared, so a modal box does not block a half-updated window.
@@ -154,8 +154,8 @@ namespace AlleRel.Launcher
             {
                 // Addresses() always starts with loopback, so Last() never fails. With LAN on it
                 // gives the last LAN IPv4 address.
-                var bootstrap = Addresses().Last();
-                if (ClipboardCopy.TryCopy(bootstrap, out _)) status.Text = "URL скопирован";
+                var url = Addresses().Last();
+                if (ClipboardCopy.TryCopy(url, out _)) status.Text = "URL скопирован";
                 else { urls.Focus(); urls.SelectAll(); status.Text = "URL выделены для ручного Ctrl+C."; }
                 Audit("ui.server-url.copy", null);
             };
@@ -217,7 +217,7 @@ namespace AlleRel.Launcher
                     // Windows service and the user did not ask to stop it.
                     if (!applying && (stopOnExit || backend.OwnsProcess ||
                         !HostStartup.Read(root).Installed))
-                        await Task.Run((Action)backend.Stop);
+                        await Task.Run(backend.Stop);
                 }
                 catch (Exception error) { failure = error; }
                 if (failure != null)
@@ -284,7 +284,7 @@ namespace AlleRel.Launcher
                 catch (Exception error)
                 {
                     trayStartupError = HostStartup.DescribeError(error);
-                    AlleRel.Updates.LocalFiles.Audit(root, "launcher", "startup.tray", "error",
+                    LocalFiles.Audit(root, "launcher", "startup.tray", "error",
                         new { error = error.ToString() });
                 }
                 finally { busy = false; if (!IsDisposed) RefreshState(); }
@@ -304,12 +304,12 @@ namespace AlleRel.Launcher
 
         void Audit(String action, object details)
         {
-            AlleRel.Updates.LocalFiles.Audit(root, "launcher", action, "success", details);
+            LocalFiles.Audit(root, "launcher", action, "success", details);
         }
         void ShowError(String message)
         {
             status.Text = message;
-            AlleRel.Updates.LocalFiles.Audit(root, "launcher", "ui.error", "error", new { error = message });
+            LocalFiles.Audit(root, "launcher", "ui.error", "error", new { error = message });
         }
         void SaveSettings(Boolean includeName = true)
         {
@@ -317,8 +317,8 @@ namespace AlleRel.Launcher
             // written.
             if (includeName) settings.HostName = HostSettings.NormalizeName(hostName.Text);
             settings.Port = (Int32)port.Value; settings.Lan = lan.Checked;
-            AlleRel.Updates.LocalFiles.Write(
-                AlleRel.Updates.LocalFiles.In(root, "host-settings.json"), settings);
+            LocalFiles.Write(
+                LocalFiles.In(root, "host-settings.json"), settings);
         }
 
         async Task StartBackend()
@@ -354,7 +354,7 @@ namespace AlleRel.Launcher
             catch (Exception error)
             {
                 networkInfo = HostStartup.DescribeError(error);
-                AlleRel.Updates.LocalFiles.Audit(root, "launcher", "network.firewall.configure", "error",
+                LocalFiles.Audit(root, "launcher", "network.firewall.configure", "error",
                     new { port = servicePort, enabled = serviceLan, error = error.ToString() });
                 if (report) ShowError(networkInfo);
             }
@@ -412,7 +412,7 @@ namespace AlleRel.Launcher
             Boolean enable = !startupState.Automatic;
             busy = true; RefreshState();
             status.Text = "Настройка автозапуска в Windows…";
-            AlleRel.Updates.LocalFiles.Audit(root, "launcher", "startup.configure", "start",
+            LocalFiles.Audit(root, "launcher", "startup.configure", "start",
                 new { enabled = enable, service = HostStartup.Name(root), command = HostStartup.Command(root),
                     elevated = HostStartup.IsAdministrator(), os = Environment.OSVersion.ToString() });
             String failure = null;
@@ -435,7 +435,7 @@ namespace AlleRel.Launcher
             {
                 failure = HostStartup.DescribeError(error);
                 ShowError(failure);
-                AlleRel.Updates.LocalFiles.Audit(root, "launcher", "startup.configure", "error",
+                LocalFiles.Audit(root, "launcher", "startup.configure", "error",
                     new { enabled = enable, service = HostStartup.Name(root), error = error.ToString(), message = failure });
             }
             finally
@@ -522,9 +522,9 @@ namespace AlleRel.Launcher
             // are not shown.
             if (running && urls.Text.Length == 0) urls.Text = String.Join(Environment.NewLine, Addresses());
             else if (!running) urls.Text = "";
-            var installed = AlleRel.Updates.LocalFiles.Installed(root);
-            var statusFile = AlleRel.Updates.LocalFiles.In(root, ".updates/status.json");
-            var result = AlleRel.Updates.LocalFiles.Read<AlleRel.Updates.UpdateStatus>(statusFile);
+            var installed = LocalFiles.Installed(root);
+            var statusFile = LocalFiles.In(root, ".updates/status.json");
+            var result = LocalFiles.Read<UpdateStatus>(statusFile);
             version.Text = "Сервер: " + installed.Backend + " · Веб-интерфейс: " + installed.Web;
             // An activity message from the updater takes precedence over availability and
             // last-check text.
@@ -544,7 +544,7 @@ namespace AlleRel.Launcher
             // --watch and --apply receive the launcher's process id. Other modes receive the
             // approved version when one is given. For example, "--download-backend <quoted root>
             // <quoted version>".
-            return Process.Start(new ProcessStartInfo(executable ?? AlleRel.Updates.LocalFiles.In(root, "MivolixUpdater.exe"),
+            return Process.Start(new ProcessStartInfo(executable ?? LocalFiles.In(root, "MivolixUpdater.exe"),
                 mode + " " + LauncherProgram.Quote(root) +
                 ((mode == "--watch" || mode == "--apply")
                     ? " " + Process.GetCurrentProcess().Id
@@ -601,8 +601,8 @@ namespace AlleRel.Launcher
 
         async Task Install()
         {
-            var available = AlleRel.Updates.LocalFiles.Read<AlleRel.Updates.UpdateStatus>(
-                AlleRel.Updates.LocalFiles.In(root, ".updates/status.json"));
+            var available = LocalFiles.Read<UpdateStatus>(
+                LocalFiles.In(root, ".updates/status.json"));
             if (!available.BackendAvailable || busy) return;
             if (MessageBox.Show(this, "Скачать и установить сервер " + available.BackendVersion + "?\n\n" +
                 available.BackendNotes + "\n\nОбновление доступно после завершения текущих операций AlleRel. Очередь печати Windows не блокирует обновление; задания не отменяются, служба печати не перезапускается.",
@@ -634,13 +634,13 @@ namespace AlleRel.Launcher
                 // with a generic fallback.
                 if (downloaded != 0)
                     throw new IOException(
-                        AlleRel.Updates.LocalFiles.Read<AlleRel.Updates.UpdateStatus>(
-                            AlleRel.Updates.LocalFiles.In(root, ".updates/status.json")).Error
+                        LocalFiles.Read<UpdateStatus>(
+                            LocalFiles.In(root, ".updates/status.json")).Error
                         ?? "Не удалось скачать обновление");
                 // The status file is read again, because the prepared version must equal the one
                 // the user confirmed in the dialog.
-                if (AlleRel.Updates.LocalFiles.Read<AlleRel.Updates.UpdateStatus>(
-                    AlleRel.Updates.LocalFiles.In(root, ".updates/status.json")).DownloadedBackend
+                if (LocalFiles.Read<UpdateStatus>(
+                    LocalFiles.In(root, ".updates/status.json")).DownloadedBackend
                     != available.BackendVersion)
                     throw new IOException("Подтверждённая версия не подготовлена к установке. Повторите проверку обновлений.");
 
@@ -657,18 +657,18 @@ namespace AlleRel.Launcher
                 serviceWasRunning = HostStartup.Read(root).Active;
                 StopWatcher();
                 await Task.Run(backend.Stop);
-                var marker = AlleRel.Updates.LocalFiles.In(root, ".updates/restart.json");
-                AlleRel.Updates.LocalFiles.Write(marker, new ApplyRestart
+                var marker = LocalFiles.In(root, ".updates/restart.json");
+                LocalFiles.Write(marker, new ApplyRestart
                 {
                     Version = available.BackendVersion,
                     ServiceWasRunning = serviceWasRunning
                 });
                 // A fresh folder per apply gives the worker its own copy, so the MivolixUpdater.exe
                 // in root is not the running file.
-                var workerHome = AlleRel.Updates.LocalFiles.In(root, ".updates/apply/" + Guid.NewGuid().ToString("N"));
+                var workerHome = LocalFiles.In(root, ".updates/apply/" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(workerHome);
                 var worker = Path.Combine(workerHome, "MivolixUpdater.exe");
-                File.Copy(AlleRel.Updates.LocalFiles.In(root, "MivolixUpdater.exe"), worker);
+                File.Copy(LocalFiles.In(root, "MivolixUpdater.exe"), worker);
                 // Dispose releases only the handle, and the apply worker keeps running.
                 Worker("--apply", worker).Dispose();
                 // applying makes FormClosing skip both the tray and the backend stop. busy is

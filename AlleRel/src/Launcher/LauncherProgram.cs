@@ -43,7 +43,7 @@ namespace AlleRel.Launcher
                 try { if(!HostStartup.Read(root).Automatic) return 0; }
                 catch(Exception ex){ LocalFiles.Audit(root,"launcher","startup.tray","error",new { error=ex.ToString() }); return 1; }
             }
-            var installingProbe=LocalFiles.Read<AlleRel.Updates.ProcessStamp>(LocalFiles.In(root,".updates/installing.json"));
+            var installingProbe=LocalFiles.Read<ProcessStamp>(LocalFiles.In(root,".updates/installing.json"));
             // While an update install is recorded as running, the launcher exits with 0 and opens
             // nothing.
             if (installingProbe.IsRunning()) return 0;

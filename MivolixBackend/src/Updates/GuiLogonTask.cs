@@ -60,14 +60,14 @@ public static class GuiLogonTask {
    require(node("t:Principals/t:Principal/t:LogonType")=="InteractiveToken","LogonType: нужен InteractiveToken");
    require(node("t:Principals/t:Principal/t:RunLevel")=="HighestAvailable","RunLevel: нужен HighestAvailable");
    // Omission follows the registration XML's explicit/documented-default rule, while malformed booleans remain mismatches.
-   require(Boolean(node("t:Triggers/t:LogonTrigger/t:Enabled"),true)==true,"LogonTrigger.Enabled: триггер отключён");
-   require(Boolean(node("t:Settings/t:Enabled"),true)==true,"Settings.Enabled: задание отключено");
+   require(ParseBoolean(node("t:Triggers/t:LogonTrigger/t:Enabled"),true)==true,"LogonTrigger.Enabled: триггер отключён");
+   require(ParseBoolean(node("t:Settings/t:Enabled"),true)==true,"Settings.Enabled: задание отключено");
    require(String.Equals(node("t:Actions/t:Exec/t:Command"),LocalFiles.In(root,"AlleRel.exe"),StringComparison.OrdinalIgnoreCase),"Exec.Command: путь не совпадает с установкой");
    require(node("t:Actions/t:Exec/t:Arguments")=="--tray","Exec.Arguments: нужен --tray");
    require(String.Equals(node("t:Actions/t:Exec/t:WorkingDirectory"),LocalFiles.Root(root),StringComparison.OrdinalIgnoreCase),"Exec.WorkingDirectory: папка не совпадает с установкой");
    require(node("t:Settings/t:ExecutionTimeLimit")=="PT0S","ExecutionTimeLimit: нужен неограниченный запуск");
-   require(Boolean(node("t:Settings/t:DisallowStartIfOnBatteries"),true)==false,"DisallowStartIfOnBatteries: запуск запрещён на батарее");
-   require(Boolean(node("t:Settings/t:StopIfGoingOnBatteries"),true)==false,"StopIfGoingOnBatteries: включено завершение на батарее");
+   require(ParseBoolean(node("t:Settings/t:DisallowStartIfOnBatteries"),true)==false,"DisallowStartIfOnBatteries: запуск запрещён на батарее");
+   require(ParseBoolean(node("t:Settings/t:StopIfGoingOnBatteries"),true)==false,"StopIfGoingOnBatteries: включено завершение на батарее");
    return differences.Count==0?null:String.Join("; ",differences);
   }catch(System.Xml.XmlException exception){return "Некорректный XML задания: "+exception.Message;}
  }
@@ -76,7 +76,7 @@ public static class GuiLogonTask {
  /// mismatch. An absent element yields the default. Both battery checks pass true, so an omitted
  /// element counts as a difference.
  /// </summary>
- static bool? Boolean(string value,bool defaultValue){if(value==null)return defaultValue;try{return System.Xml.XmlConvert.ToBoolean(value);}catch(FormatException){return null;}}
+ static bool? ParseBoolean(string value,bool defaultValue){if(value==null)return defaultValue;try{return System.Xml.XmlConvert.ToBoolean(value);}catch(FormatException){return null;}}
  static bool SameUser(string actual,string sid){if(String.IsNullOrWhiteSpace(actual))return false;try{
   // The UserId may be either a SID or an account name. Names are translated, and a name that
   // cannot be mapped counts as a different user.

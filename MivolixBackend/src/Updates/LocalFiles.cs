@@ -190,13 +190,13 @@ namespace AlleRel.Updates {
             // The file is hashed again because the cache may have changed since download.
             if(new FileInfo(path).Length!=artifact.Size || LocalFiles.HashFile(path)!=artifact.Sha256) throw new CryptographicException("Повторная проверка пакета не пройдена");
             string[] expected=backend ? new[] { "AlleRel.exe","MivolixUpdater.exe","MivolixBackend.exe","Web.html" } : new[] { "Web.html" };
-            var result=new Dictionary<string,byte[]>(StringComparer.OrdinalIgnoreCase); long largest=0;
+            var result=new Dictionary<string,byte[]>(StringComparer.OrdinalIgnoreCase); long total=0;
             using(var archive=System.IO.Compression.ZipFile.OpenRead(path)) {
                 foreach(var entry in archive.Entries) {
                     // FullName includes folders, so files must sit at the archive root. Name
                     // matching against expected is case-sensitive, while duplicate detection
                     // ignores case. The declared sizes may total at most 64 MiB.
-                    if(!expected.Contains(entry.FullName) || result.ContainsKey(entry.FullName) || entry.Length<1 || (largest+=entry.Length)>64L*1024*1024) throw new FormatException("Неожиданный файл или размер в обновлении");
+                    if(!expected.Contains(entry.FullName) || result.ContainsKey(entry.FullName) || entry.Length<1 || (total+=entry.Length)>64L*1024*1024) throw new FormatException("Неожиданный файл или размер в обновлении");
                     using(var input=entry.Open()) using(var output=new MemoryStream()) { input.CopyTo(output); if(output.Length!=entry.Length) throw new IOException("Пакет оборван"); result.Add(entry.FullName, output.ToArray()); }
                 }
             }

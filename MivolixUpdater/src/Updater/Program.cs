@@ -66,39 +66,39 @@ namespace AlleRel.Updater
         // Status is saved before the network fetch so the interface can show what is happening.
         status.Activity = download ? "Скачивается обновление сервера" : "Проверяются обновления"; LocalFiles.Write(statusPath, status);
         string text = Encoding.UTF8.GetString(UpdatePackages.Fetch(new Uri(ReleaseInfo.Feed), 256 * 1024, 7000));
-        var m = UpdatePackages.Verify(text);
+        var manifest = UpdatePackages.Verify(text);
         // Only the version the user approved may be downloaded. If the feed has moved on, this
         // stops instead of fetching an unapproved build.
-        if (download && m.Backend.Version != approvedVersion) throw new IOException("Доступная версия изменилась. Проверьте обновления и подтвердите новую версию.");
+        if (download && manifest.Backend.Version != approvedVersion) throw new IOException("Доступная версия изменилась. Проверьте обновления и подтвердите новую версию.");
         // The sequence may repeat but never go back, so an older manifest served later is refused.
-        if (m.Sequence < status.Sequence) throw new IOException("Сервер вернул устаревший манифест");
+        if (manifest.Sequence < status.Sequence) throw new IOException("Сервер вернул устаревший манифест");
         var installed = LocalFiles.Installed(root);
-        status.CheckedAt = DateTimeOffset.Now.ToString("o"); status.Sequence = m.Sequence; status.Error = null;
-        status.BackendVersion = m.Backend.Version;
-        status.BackendNotes = m.Backend.Notes;
-        status.WebVersion = m.Web.Version;
+        status.CheckedAt = DateTimeOffset.Now.ToString("o"); status.Sequence = manifest.Sequence; status.Error = null;
+        status.BackendVersion = manifest.Backend.Version;
+        status.BackendNotes = manifest.Backend.Notes;
+        status.WebVersion = manifest.Web.Version;
         // The update is offered if it is newer than either the backend or the launcher, so a pair
         // with mismatched versions still gets it.
-        status.BackendAvailable = LocalFiles.Compare(m.Backend.Version, installed.Backend) > 0 || LocalFiles.Compare(m.Backend.Version, installed.Launcher) > 0;
+        status.BackendAvailable = LocalFiles.Compare(manifest.Backend.Version, installed.Backend) > 0 || LocalFiles.Compare(manifest.Backend.Version, installed.Launcher) > 0;
         // The manifest is stored only after it has been verified and its sequence checked.
         LocalFiles.AtomicText(LocalFiles.In(root, ".updates/manifest.json"), text);
         // The web interface installs without asking, but only for API 1, only when it is newer,
         // and only when the installed backend meets its minimum.
-        if (m.Web.Api == 1 && LocalFiles.Compare(m.Web.Version, installed.Web) > 0 && LocalFiles.Compare(installed.Backend, m.Web.MinimumBackend) >= 0) {
+        if (manifest.Web.Api == 1 && LocalFiles.Compare(manifest.Web.Version, installed.Web) > 0 && LocalFiles.Compare(installed.Backend, manifest.Web.MinimumBackend) >= 0) {
           status.Activity = "Обновляется веб-интерфейс"; LocalFiles.Write(statusPath, status);
-          string cached = UpdatePackages.Download(root, m.Web);
-          UpdatePackages.InstallWeb(root, m.Web, UpdatePackages.ReadZip(cached, m.Web, false));
-          LocalFiles.Audit(root, "updater", "update.web", "success", new { version = m.Web.Version });
+          string cached = UpdatePackages.Download(root, manifest.Web);
+          UpdatePackages.InstallWeb(root, manifest.Web, UpdatePackages.ReadZip(cached, manifest.Web, false));
+          LocalFiles.Audit(root, "updater", "update.web", "success", new { version = manifest.Web.Version });
         }
         if (download && status.BackendAvailable) {
-          string cached = UpdatePackages.Download(root, m.Backend);
+          string cached = UpdatePackages.Download(root, manifest.Backend);
           // The result is discarded. The call only checks the cached archive before it is recorded
           // as downloaded.
-          UpdatePackages.ReadZip(cached, m.Backend, true);
-          status.DownloadedBackend = m.Backend.Version;
+          UpdatePackages.ReadZip(cached, manifest.Backend, true);
+          status.DownloadedBackend = manifest.Backend.Version;
           // Apply verifies this saved copy again instead of trusting the status file.
           LocalFiles.AtomicText(LocalFiles.In(root, ".updates/approved-manifest.json"), text);
-          LocalFiles.Audit(root, "updater", "update.backend.download", "success", new { version = m.Backend.Version });
+          LocalFiles.Audit(root, "updater", "update.backend.download", "success", new { version = manifest.Backend.Version });
         }
         status.Activity = null;
         LocalFiles.Write(statusPath, status);
@@ -125,10 +125,10 @@ namespace AlleRel.Updater
       if (HostStartup.Read(root).Active || LocalFiles.Read<ProcessStamp>(LocalFiles.In(root, ".updates/service-process.json")).IsRunning()) throw new IOException("Фоновая служба ещё работает. Остановите её через GUI перед установкой.");
       // Read before the lease so that the finally block can still act on it.
       var restart = LocalFiles.Read<ApplyRestart>(LocalFiles.In(root, ".updates/restart.json"));
-      using (var applyLock = FileLease.Acquire(root, "updater", 10000)) {
+      using (FileLease.Acquire(root, "updater", 10000)) {
         try {
-          var m = UpdatePackages.Verify(File.ReadAllText(LocalFiles.In(root, ".updates/approved-manifest.json")));
-          var backend = m.Backend;
+          var manifest = UpdatePackages.Verify(File.ReadAllText(LocalFiles.In(root, ".updates/approved-manifest.json")));
+          var backend = manifest.Backend;
           // The restart plan is tied to a version. On a mismatch, clearing the flag keeps the
           // finally block from starting the service.
           if (restart.ServiceWasRunning && restart.Version != backend.Version) { restart.ServiceWasRunning = false; throw new IOException("План перезапуска относится к другой версии обновления"); }
@@ -171,7 +171,7 @@ namespace AlleRel.Updater
           // was running, and relaunches the launcher.
           string marker = LocalFiles.In(root, ".updates/installing.json");
           if (File.Exists(marker)) File.Delete(marker);
-          var done = LocalFiles.In(root, ".updates/restart.json"); if (File.Exists(done)) File.Delete(done);
+          var restartPlan = LocalFiles.In(root, ".updates/restart.json"); if (File.Exists(restartPlan)) File.Delete(restartPlan);
           if (restart.ServiceWasRunning) try { HostStartup.Start(root); } catch (Exception ex) { LocalFiles.Audit(root, "updater", "service.restart", "error", new { error = ex.Message }); }
           Process.Start(new ProcessStartInfo(LocalFiles.In(root, "AlleRel.exe")) { WorkingDirectory = root, UseShellExecute = false });
         }

@@ -106,15 +106,15 @@ namespace AlleRel.Updates {
                 require(read("t:Principals/t:Principal/t:LogonType")=="InteractiveToken","LogonType: нужен InteractiveToken");require(read("t:Principals/t:Principal/t:RunLevel")=="HighestAvailable","RunLevel: нужен HighestAvailable");
                 // An absent Enabled element counts as enabled. An unparseable one yields null and
                 // fails.
-                require(Boolean(read("t:Triggers/t:LogonTrigger/t:Enabled"),true)==true,"LogonTrigger.Enabled: триггер отключён");require(Boolean(read("t:Settings/t:Enabled"),true)==true,"Settings.Enabled: задание отключено");
+                require(ParseBoolean(read("t:Triggers/t:LogonTrigger/t:Enabled"),true)==true,"LogonTrigger.Enabled: триггер отключён");require(ParseBoolean(read("t:Settings/t:Enabled"),true)==true,"Settings.Enabled: задание отключено");
                 require(string.Equals(read("t:Actions/t:Exec/t:Command"),LocalFiles.In(root,"AlleRel.exe"),StringComparison.OrdinalIgnoreCase),"Exec.Command: путь не совпадает с установкой");
                 require(read("t:Actions/t:Exec/t:Arguments")=="--tray","Exec.Arguments: нужен --tray");
                 require(string.Equals(read("t:Actions/t:Exec/t:WorkingDirectory"),LocalFiles.Root(root),StringComparison.OrdinalIgnoreCase),"Exec.WorkingDirectory: папка не совпадает с установкой");
                 require(read("t:Settings/t:ExecutionTimeLimit")=="PT0S","ExecutionTimeLimit: нужен неограниченный запуск");
                 // The battery flags default to true when absent, so they must be written out
                 // explicitly as false.
-                require(Boolean(read("t:Settings/t:DisallowStartIfOnBatteries"),true)==false,"DisallowStartIfOnBatteries: запуск запрещён на батарее");
-                require(Boolean(read("t:Settings/t:StopIfGoingOnBatteries"),true)==false,"StopIfGoingOnBatteries: включено завершение на батарее");
+                require(ParseBoolean(read("t:Settings/t:DisallowStartIfOnBatteries"),true)==false,"DisallowStartIfOnBatteries: запуск запрещён на батарее");
+                require(ParseBoolean(read("t:Settings/t:StopIfGoingOnBatteries"),true)==false,"StopIfGoingOnBatteries: включено завершение на батарее");
                 return differences.Count==0?null:string.Join("; ",differences);
             } catch(XmlException error) {
                 return "Некорректный XML задания: "+error.Message;
@@ -124,7 +124,7 @@ namespace AlleRel.Updates {
         /// <summary>
         /// Returns defaultValue for a missing element and null for text XmlConvert cannot parse.
         /// </summary>
-        static bool? Boolean(string value,bool defaultValue)=>value==null?defaultValue:(bool?)new Func<bool?>(() => { try{return System.Xml.XmlConvert.ToBoolean(value);}catch(FormatException){return null;} })();
+        static bool? ParseBoolean(string value,bool defaultValue){if(value==null)return defaultValue;try{return XmlConvert.ToBoolean(value);}catch(FormatException){return null;}}
 
         /// <summary>
         /// Accepts either a SID string or an account name. A name that does not map, or a malformed
@@ -150,7 +150,7 @@ namespace AlleRel.Updates {
                 service=Activator.CreateInstance(type);dynamic scheduler=service;scheduler.Connect();folder=scheduler.GetFolder("\\");
                 // Low 16 bits of 2 or 3 mean the task does not exist. Any other COM error is
                 // rethrown.
-                try{existing=((dynamic)folder).GetTask(name);}catch(System.IO.FileNotFoundException){}catch(DirectoryNotFoundException){}catch(COMException error){if((error.ErrorCode&0xffff)!=2&&(error.ErrorCode&0xffff)!=3)throw;}
+                try{existing=((dynamic)folder).GetTask(name);}catch(FileNotFoundException){}catch(DirectoryNotFoundException){}catch(COMException error){if((error.ErrorCode&0xffff)!=2&&(error.ErrorCode&0xffff)!=3)throw;}
                 // Nothing to remove, so no administrator check is needed.
                 if(!enabled && existing==null)return;
                 // An enabled task whose XML already matches also returns before the administrator

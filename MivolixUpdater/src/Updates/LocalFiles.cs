@@ -319,11 +319,11 @@ namespace AlleRel.Updates {
             return files;
         }
         public static void InstallWeb(string root, UpdateArtifact artifact, Dictionary<string, byte[]> files) {
-            string dir = LocalFiles.WebPath(root, artifact.Version);
-            // This path is a file, not a folder. Writing to a unique temp name and then moving
-            // means Web.html appears complete or not at all.
-            if (!File.Exists(dir)) { Directory.CreateDirectory(Path.GetDirectoryName(dir)); string temp = dir + "." + Guid.NewGuid().ToString("N") + ".new"; File.WriteAllBytes(temp, files["Web.html"]); File.Move(temp, dir); }
-            else if (LocalFiles.HashFile(dir) != LocalFiles.Hash(files["Web.html"])) throw new IOException("Версия веб-интерфейса уже существует с другими данными");
+            string path = LocalFiles.WebPath(root, artifact.Version);
+            // Writing to a unique temp name and then moving means Web.html appears complete or
+            // not at all.
+            if (!File.Exists(path)) { Directory.CreateDirectory(Path.GetDirectoryName(path)); string temp = path + "." + Guid.NewGuid().ToString("N") + ".new"; File.WriteAllBytes(temp, files["Web.html"]); File.Move(temp, path); }
+            else if (LocalFiles.HashFile(path) != LocalFiles.Hash(files["Web.html"])) throw new IOException("Версия веб-интерфейса уже существует с другими данными");
             // installed.json is read strictly, so a missing or malformed file throws instead of a
             // blank state being written back. Installing the active version again keeps PreviousWeb.
             InstalledState state = LocalFiles.Json.Deserialize<InstalledState>(File.ReadAllText(LocalFiles.In(root, "installed.json")));

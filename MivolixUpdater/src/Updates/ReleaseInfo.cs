@@ -1,8 +1,3 @@
-using System;
-using System.IO.Compression;
-using Hashtable = System.Collections.Hashtable;
-using ArrayList = System.Collections.ArrayList;
-
 namespace AlleRel.Updates
 {
   /// <summary>
@@ -14,5 +9,4 @@ namespace AlleRel.Updates
     public const int Api = 1;
     public const string Feed = "https://updates.example/updates/stable/manifest.json";
   }
-
 }
