@@ -95,7 +95,6 @@ namespace AlleRel
         {
             if (!Supported(model)) throw new InvalidOperationException("Прямой цветовой шаблон не восстановлен для " + model);
             DiagnosticRaster raster = DiagnosticRaster.Page(printer, port, Program.Version, captured, operation);
-            byte[] frame;
             using (MemoryStream output = new MemoryStream())
             {
                 output.WriteByte(27); output.WriteByte((byte)'@');
@@ -148,16 +147,14 @@ namespace AlleRel
                     for (int feed = active; feed < WireRows; feed++) Scanline(output, row);
                     output.WriteByte(13);
                 }
-                // Form feed and reset, then the LD and JE remote packets close the job. The frame
-                // variable is then overwritten with the whole output.
+                // Form feed and reset, then the LD and JE remote packets close the job.
                 output.WriteByte(12); output.WriteByte(27); output.WriteByte((byte)'@');
                 byte[] logicalMarker = MivolixPackets.RemoteCommand("LD", new byte[0]);
                 byte[] terminal = MivolixPackets.RemoteCommand("JE", new byte[1]);
-                frame = logicalMarker.Concat(terminal).ToArray();
-                output.Write(frame, 0, frame.Length);
-                frame = output.ToArray();
+                byte[] closing = logicalMarker.Concat(terminal).ToArray();
+                output.Write(closing, 0, closing.Length);
+                return output.ToArray();
             }
-            return frame;
         }
     }
 }

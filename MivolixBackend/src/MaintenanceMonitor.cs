@@ -77,8 +77,8 @@ namespace AlleRel {
             var operations = new[] { "nozzle", "clean", "charge", "colour", "paper-pass", "paper-feed" };
             if (Array.IndexOf(operations, operation) < 0) throw new ArgumentException("Неизвестная операция наблюдения");
             if (command == null || command.Length == 0) throw new ArgumentException("Не задана команда операции");
-            // detached only selects the masculine verb ending in messages.
-            bool detached = operation == "nozzle" || operation == "colour" || operation == "paper-feed";
+            // These labels are masculine nouns; the others take the feminine verb ending.
+            bool masculine = operation == "nozzle" || operation == "colour" || operation == "paper-feed";
             bool cleaning = operation == "clean";
             bool paperFeed = operation == "paper-pass" || operation == "paper-feed";
             // Paper operations wait 10 s for busy instead of StartTimeout. If no busy is seen,
@@ -127,7 +127,7 @@ namespace AlleRel {
                     }
                     last = MivolixStatus.Parse(exchange.Query(MivolixPackets.StatusQuery()));
                     if (last.HasError)
-                        throw failure("interrupted", label + (detached ? " прерван" : " прервана") + ": принтер сообщил об ошибке. " + Describe(last));
+                        throw failure("interrupted", label + (masculine ? " прерван" : " прервана") + ": принтер сообщил об ошибке. " + Describe(last));
                     if (last.Busy) {
                         if (!observedBusy) { observedBusy = true; busySinceMs = now(); }
                         phase = "running"; publish(snapshot(phase, true, label + " выполняется. " + Describe(last)));
@@ -135,7 +135,7 @@ namespace AlleRel {
                         // Ready seen before any busy does not mean finished, because the printer
                         // may not have started yet, so the loop keeps waiting.
                         if (observedBusy) {
-                            var confirmation = snapshot("completed", false, label + (detached ? " завершён" : " завершена") + " по статусу принтера: занятость сменилась готовностью. " + Describe(last));
+                            var confirmation = snapshot("completed", false, label + (masculine ? " завершён" : " завершена") + " по статусу принтера: занятость сменилась готовностью. " + Describe(last));
                             publish(confirmation);
                             return confirmation;
                         }

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using AlleRel.Protocol;
 
 namespace AlleRel
 {
@@ -49,10 +50,10 @@ namespace AlleRel
             add("Название модели", "USB ID", delegate { return modelName; });
             add("Статус", "st 01", delegate
             {
-                MivolixStatus status = MivolixStatus.Parse(reader.Query("status", Protocol.MivolixPackets.StatusQuery()));
+                MivolixStatus status = MivolixStatus.Parse(reader.Query("status", MivolixPackets.StatusQuery()));
                 return status.StateName + (status.Error.HasValue ? " · Код ошибки: 0x" + status.Error.Value.ToString("X2") : "");
             });
-            add("Версия прошивки", "vi 00", delegate { return Firmware(reader.Query("firmware", Protocol.MivolixPackets.ControlCommand("vi", new byte[1]))); });
+            add("Версия прошивки", "vi 00", delegate { return Firmware(reader.Query("firmware", MivolixPackets.ControlCommand("vi", new byte[1]))); });
             add("Серийный номер", "EEPROM", delegate
             {
                 // One read per address in the profile's serial map. Only NULs and spaces at the
@@ -77,8 +78,8 @@ namespace AlleRel
                     ulong total;
                     if (current.Offsets.Length > 0)
                     {
-                        byte[] data = reader.Query("counters", Protocol.MivolixPackets.ControlCommand("cd", new byte[1]));
-                        AlleRel.Protocol.CounterData layout = ValidateCounterReply(data);
+                        byte[] data = reader.Query("counters", MivolixPackets.ControlCommand("cd", new byte[1]));
+                        CounterData layout = ValidateCounterReply(data);
                         total = Number(current.Offsets, a =>
                         {
                             // Only offsets inside the parsed body are allowed, so header or
@@ -176,9 +177,9 @@ namespace AlleRel
             catch (Exception) { return firmware; }
         }
 
-        internal static AlleRel.Protocol.CounterData ValidateCounterReply(byte[] data)
+        internal static CounterData ValidateCounterReply(byte[] data)
         {
-            return AlleRel.Protocol.CounterData.Parse(data);
+            return CounterData.Parse(data);
         }
 
         /// <summary>

@@ -390,12 +390,12 @@ namespace AlleRel {
                             result = PrintColourQueue(snapshot, device, request, context, cancellation, model, tracking);
                         } else {
                             // The last argument is chosen per action. Maintenance and paper
-                            // actions get one value, eeprom/report/waste-reset/colour get 180000,
-                            // and all others get 30000.
+                            // actions get MaintenanceMonitor.SessionTimeout,
+                            // eeprom/report/waste-reset/colour get 180000, and all others get 30000.
                             exchange.Start(trace, cancellation, request.Action == "charge" ||
                                 request.Action == "nozzle" || request.Action == "clean" ||
                                 request.Action == "paper-pass" || request.Action == "paper-feed" ?
-                                3892144 : request.Action == "eeprom" ||
+                                MaintenanceMonitor.SessionTimeout : request.Action == "eeprom" ||
                                 request.Action == "report" || request.Action == "waste-reset" ||
                                 request.Action == "colour" ? 180000 : 30000);
                             if (request.Action == "status") result = MivolixStatus.Parse(exchange.Query(MivolixPackets.StatusQuery()));

@@ -48,28 +48,23 @@ namespace AlleRel.Protocol {
 
 
         public static byte[] NozzleTest() {
-            string command = "NC";
-            byte[] payload = { 0, 0 };
             // The trailing CR LF CR LF and form feed come after ExitRemote, outside remote mode.
-            return RemoteCommand(command, payload).Concat(
+            return RemoteCommand("NC", new byte[] { 0, 0 }).Concat(
                 new byte[] { 13, 10, 13, 10, 0x0c }).ToArray();
         }
 
         public static byte[] StatusQuery() {
-            string command = "st";
-            byte[] payload = { 1 };
-            return ControlCommand(command, payload);
+            return ControlCommand("st", new byte[] { 1 });
         }
 
         public static byte[] EepromByteRead(byte sessionA, byte sessionB,
             ushort address) {
-            string command = "||";
             byte[] payload = { sessionA, sessionB, 0x41, 0xbe, 0xa0, 0x00,
                 0x00 };
             // The address is stored little-endian in the last two payload bytes.
             payload[5] = (byte)address;
             payload[6] = (byte)(address >> 8);
-            return ControlCommand(command, payload);
+            return ControlCommand("||", payload);
         }
 
         public static byte ParseEepromByteRead(string response,
