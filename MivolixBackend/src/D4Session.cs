@@ -56,7 +56,7 @@ namespace AlleRel {
 
         /// <summary>Sends a command on the control channel and returns the whole reply.</summary>
         public byte[] Query(byte[] command) {
-            var channel = Open(ControlService);
+            var channel = OpenedChannel(ControlService);
             trace("d4.query", command);
             Send(channel, command);
             var reply = new MemoryStream();
@@ -71,7 +71,7 @@ namespace AlleRel {
             return bytes;
         }
 
-        public void SendMessage(string service, byte[] data) { Send(Open(service), data); }
+        public void SendMessage(string service, byte[] data) { Send(OpenedChannel(service), data); }
 
         /// <summary>Closes the channels and leaves 1284.4 mode; any refusal throws.</summary>
         public void Complete() {
@@ -82,7 +82,7 @@ namespace AlleRel {
 
         public void Dispose() { if (!disposed) { disposed = true; transport.Dispose(); } }
 
-        Channel Open(string service) {
+        Channel OpenedChannel(string service) {
             Channel channel;
             if (!channels.TryGetValue(service, out channel)) throw new InvalidOperationException("Канал " + service + " не открыт");
             return channel;
