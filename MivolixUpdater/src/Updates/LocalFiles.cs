@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
@@ -28,7 +29,7 @@ namespace AlleRel.Updates {
             name = (name ?? "").Trim();
             // An empty or whitespace name falls back to the machine name.
             if (name.Length == 0) return Environment.MachineName;
-            if (name.Length > 80 || System.Linq.Enumerable.Any(name, char.IsControl))
+            if (name.Length > 80 || name.Any(char.IsControl))
                 throw new ArgumentException("Имя хоста: до 80 символов, без управляющих знаков.");
             return name;
         }
